@@ -3,6 +3,7 @@ using System.IO;
 using System.Collections.Generic;
 using System.Threading;
 using ESECCrmi;
+using Settings = ESECCrmi.Settings;
 using GfiLogging;
 using OpCommon;
 
