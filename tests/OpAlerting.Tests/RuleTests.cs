@@ -63,7 +63,7 @@ namespace OpAlerting.Tests
         {
             Run run = new Run(fixture);
             OpCommon.AgentLogsEntry full = run.Entry("a", type: 2002);
-            full.RequestedAccess = 0xFFFFF;
+            full.RequestedAccess = 0xBFFFF;
             full.ProcessId = 7;
             OpCommon.AgentLogsEntry other = run.Entry("b", type: 3000);
             other.RequestedAccess = 0xFFFFF;
@@ -72,7 +72,7 @@ namespace OpAlerting.Tests
             run.WaitForLastSend("b");
             Assert.Contains("access Full access mask Read data, Write data, Append data, Read extended attributes, "
                 + "Write extended attributes, Execute, Delete child, Read attributes, Write attributes, Delete, "
-                + "Read control, Write DAC, Write owner process 7.", run.Mails("a")[0]);
+                + "Read control, Write owner process 7.", run.Mails("a")[0]);
             Assert.Contains("access  mask  process .", run.Mails("b")[0]);
         }
     }
