@@ -171,9 +171,10 @@ namespace ESECCrmi
     /// <summary>The descriptions of the access-mask bits, in strings.xml.</summary>
     public class AccessCodes
     {
+        private XElement codes = Config.Load(Config.DataPath("strings.xml")).Element("AccessCodes");
+
         public string GetAccessCodeDescription(string code)
         {
-            XElement codes = Config.Load(Config.DataPath("strings.xml")).Element("AccessCodes");
             return (string)Config.Child(codes, "Code", "id", code) ?? "";
         }
     }
@@ -279,7 +280,6 @@ namespace ESECCrmi.Settings
         {
             XElement group = Config.Child(groups, "Group", "id", id);
             members = group?.Elements("User").ToList() ?? new List<XElement>();
-            current = 0;
             return group != null;
         }
 
