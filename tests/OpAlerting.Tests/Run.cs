@@ -164,11 +164,17 @@ namespace OpAlerting.Tests
             return Path.GetFileName(Folder) + "-" + name;
         }
 
-        /// <summary>The recipients of the outbox lines of this kind ("NET" or "SMS") for name.</summary>
-        private List<string> Outbox(string kind, string name)
+        /// <summary>The outbox lines of this kind ("NET" or "SMS") for name.</summary>
+        private IEnumerable<string> OutboxLines(string kind, string name)
         {
             return (File.Exists(fixture.Outbox) ? File.ReadAllLines(fixture.Outbox) : new string[0])
-                .Where(line => line.StartsWith(kind + " ") && line.Contains(": " + Token(name) + " "))
+                .Where(line => line.StartsWith(kind + " ") && line.Contains(": " + Token(name) + " "));
+        }
+
+        /// <summary>The recipients of those lines.</summary>
+        private List<string> Outbox(string kind, string name)
+        {
+            return OutboxLines(kind, name)
                 .Select(line => line.Substring(kind.Length + 1, line.IndexOf(": ") - kind.Length - 1)).ToList();
         }
 
@@ -184,7 +190,7 @@ namespace OpAlerting.Tests
 
         public string SmsLine(string name)
         {
-            return File.ReadAllLines(fixture.Outbox).First(line => line.StartsWith("SMS ") && line.Contains(Token(name)));
+            return OutboxLines("SMS", name).First();
         }
 
         public List<string> Mails(string name)
