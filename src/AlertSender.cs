@@ -68,7 +68,7 @@ namespace OpAlerting
                 ESECCrmi.Settings.Alerting alertSettings = new ESECCrmi.Settings.Alerting();
 
                 // A return of -1 means there is no mail server. The loop below then never runs,
-                // and the method still returns 1.
+                // and the method returns -1.
                 long mailServerIndex = alertSettings.MoveFirstMailServer();
                 if (mailServerIndex == -1)
                 {
@@ -77,20 +77,21 @@ namespace OpAlerting
 
                 // Servers are tried in order until one accepts the mail or MoveNextMailServer
                 // returns -1.
+                bool sent = false;
                 while (mailServerIndex >=0 )
                 {
                     // Each attempt builds the message again from the current server's sender
                     // settings.
-                    MailMessage mail = new MailMessage();
+                    using MailMessage mail = new MailMessage();
 
                     MailAddress sender = new MailAddress(alertSettings.GetMailServerProperty("SenderEmail"),
                                         alertSettings.GetMailServerProperty("SenderDisplayName"));
 
                     mail.From = sender;
                     
-                    // Addresses are split on ';'. An empty item, such as one left by a trailing
-                    // ';', makes Add throw, and the outer catch then returns -1.
-                    string[] destinations = emailAddresses.Split(';');
+                    // Addresses are split on ';'. Empty items, such as one left by a trailing ';',
+                    // are skipped.
+                    string[] destinations = emailAddresses.Split(new Char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
                     foreach (string dest in destinations)
                     {
                         mail.To.Add(dest);
@@ -100,7 +101,7 @@ namespace OpAlerting
                     mail.IsBodyHtml = alertSettings.GetProperty("EmailHTMLFormat") == "1";
                     mail.Body = FormatStringWithTags(alertSettings.GetProperty("EmailMessage"), agentlog);
                     
-                    SmtpClient mailClient = new SmtpClient(alertSettings.GetMailServerProperty("ServerName"), 
+                    using SmtpClient mailClient = new SmtpClient(alertSettings.GetMailServerProperty("ServerName"), 
                                                            int.Parse(alertSettings.GetMailServerProperty("Port")));
 
                     if (alertSettings.GetMailServerProperty("LogonRequired") == "1")
@@ -127,6 +128,7 @@ namespace OpAlerting
                     try
                     {
                         mailClient.Send(mail);
+                        sent = true;
                     }
                     catch (SmtpFailedRecipientsException exRec)
                     {
@@ -147,9 +149,9 @@ namespace OpAlerting
 
                 }
 
-                // This is also reached when every server failed with SmtpException, so 1 does not
-                // prove delivery.
-                return 1;
+                // 1 only when a server took the mail; -1 when every server failed with SmtpException
+                // or there was none.
+                return sent ? 1 : -1;
             }
             catch (Exception ex)
             {

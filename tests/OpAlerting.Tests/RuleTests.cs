@@ -56,6 +56,10 @@ namespace OpAlerting.Tests
             List<string> mails = run.Mails("a");
             Assert.Equal(2, mails.Count);
             Assert.All(mails, mail => Assert.Contains(", logon alerts", mail));
+
+            // When no server takes the mail, the send is not reported as done.
+            run.Alerting(Run.MailServer(MailFixture.FreePort(), "LogonRequired=\"0\""));
+            Assert.Equal(-1, new AlertSender().SendEmail("u1@test", run.Entry("b")));
         }
 
         [Fact]
