@@ -255,8 +255,8 @@ namespace OpAlerting
             {
                 // The timestamp is an OLE Automation date, printed in the current culture's
                 // default format.
-                DateTime aux = DateTime.FromOADate(agentLog.MessageTimeStamp);
-                rawMessage = rawMessage.Replace("%MESSAGETIMESTAMP%", aux.ToString());
+                rawMessage = rawMessage.Replace("%MESSAGETIMESTAMP%",
+                    DateTime.FromOADate(agentLog.MessageTimeStamp).ToString());
             }
 
             // MessageType
@@ -503,8 +503,7 @@ namespace OpAlerting
         {
             // bitPos must be between 0 and 31, because C# masks an int shift count to 5 bits. For
             // example, GetBit(0x10004, 16) is true.
-            int tmp = 1 << bitPos;
-            return ((tmp & number)==0 ? false : true);
+            return (number & (1 << bitPos)) != 0;
         }
 
         #endregion
