@@ -144,10 +144,10 @@ namespace OpAlerting
                             foreach (AgentLogsEntry log in alertList)
                             {
                                 policyGuid = "";
-                                Computers compPol = new Computers();
-                                compPol.Begin();
-                                ESECCrmi.Computer computer = compPol.GetComputerByName(log.ComputerName);
-                                compPol.Cancel();
+                                Computers computers = new Computers();
+                                computers.Begin();
+                                ESECCrmi.Computer computer = computers.GetComputerByName(log.ComputerName);
+                                computers.Cancel();
                                 // The agent is not yet registered. Its policy can only come from
                                 // event 1001, which carries PolicyGuid, either on this log or on
                                 // another 1001 from the same computer in the same batch.
@@ -523,12 +523,12 @@ namespace OpAlerting
                 {
                     // Policy file name is the GUID with hyphens removed plus ".xml". For example,
                     // a GUID "ab-cd" maps to PoliciesFolder + "abcd.xml".
-                    System.IO.FileInfo lastModified = 
+                    System.IO.FileInfo policyFile = 
                         new System.IO.FileInfo(ESECCrmi.Config.PoliciesFolder
                         + currentPolicyGuid.Replace("-", "") + ".xml");
                     // Both times are OLE Automation dates, so this is a plain "file written after
                     // last read" test.
-                    if (lastModified.LastWriteTime.ToOADate() > policyUser.lastRead)
+                    if (policyFile.LastWriteTime.ToOADate() > policyUser.lastRead)
                     {
                         int index = listPolicyUsers.FindIndex(
                             new Predicate<PolicyUsers>(FindPolicyUsers));
@@ -546,12 +546,12 @@ namespace OpAlerting
 
             // Iterates a copy because removing from the list during its own foreach throws
             // InvalidOperationException.
-            foreach (PolicyUsers user in listPolicyUsers.ToArray())
+            foreach (PolicyUsers policyUser in listPolicyUsers.ToArray())
             {
                 // An empty string from PolicyIdExists means the policy is gone.
-                if (policies.PolicyIdExists(user.policyGuid) == "")
+                if (policies.PolicyIdExists(policyUser.policyGuid) == "")
                 {
-                    listPolicyUsers.Remove(user);
+                    listPolicyUsers.Remove(policyUser);
                 }
             }
             
