@@ -3,7 +3,7 @@ using Xunit;
 
 namespace OpAlerting.Tests
 {
-    /// <summary>The rules that the jobs rest on.</summary>
+    /// <summary>The rules that the plug-in's alerts rest on.</summary>
     [Collection("plug-in")]
     public class RuleTests
     {

@@ -5,13 +5,13 @@ using Xunit;
 
 namespace OpAlerting.Tests
 {
-    /// <summary>One test a job, each through the plug-in as the host drives it.</summary>
+    /// <summary>What the plug-in does, each test driving it as the host does.</summary>
     [Collection("plug-in")]
-    public class JobTests
+    public class PluginTests
     {
         private readonly MailFixture fixture;
 
-        public JobTests(MailFixture fixture)
+        public PluginTests(MailFixture fixture)
         {
             this.fixture = fixture;
         }
